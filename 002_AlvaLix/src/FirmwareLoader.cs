@@ -75,7 +75,7 @@ namespace AlvaLix
             double totalUploadFileSize = 0;
             foreach (var csvLine in lines)
             {
-                var fields = csvLine.Split(',');
+                var fields = csvLine.Split(',').Select(field => field.Trim()).ToArray();
                 string command = fields[0].ToUpper();
 
 
