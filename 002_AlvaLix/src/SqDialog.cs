@@ -78,7 +78,7 @@ namespace AlvaLix
                     button.Foreground = Brushes.White;
                 }
                 SqDialogResult buttonResult = sqButton.Result;
-                button.Click += (s, args) => Close(buttonResult);
+                button.Click += (s, args) => CloseWith(buttonResult);
                 buttonRow.Children.Add(button);
 
                 if (sqButton.IsCancel)
@@ -92,7 +92,7 @@ namespace AlvaLix
                 if (args.Key == Key.Escape && cancelButton != null)
                 {
                     args.Handled = true;
-                    Close(cancelButton.Result);
+                    CloseWith(cancelButton.Result);
                 }
             };
             Loaded += (s, args) =>
@@ -108,7 +108,7 @@ namespace AlvaLix
             Content = layout;
         }
 
-        private void Close(SqDialogResult result)
+        private void CloseWith(SqDialogResult result)
         {
             Result = result;
             Close();
