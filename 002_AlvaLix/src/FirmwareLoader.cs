@@ -100,7 +100,8 @@ namespace AlvaLix
                             Source = uploadFilePath,
                             Destination = FormatRemotePath(fields[2], microprocessorType)
                         });
-                        totalUploadFileSize += new FileInfo(uploadFilePath).Length;
+                        if (File.Exists(uploadFilePath))//A missing file fails at its upload
+                            totalUploadFileSize += new FileInfo(uploadFilePath).Length;
 
                         break;
                     case "FIRMWARE":
@@ -196,12 +197,13 @@ namespace AlvaLix
             progressBarPopup.Title = "File Transmission Progress";
             progressBarPopup.ResizeMode = System.Windows.ResizeMode.NoResize;
 #endif
-            Task.Factory.StartNew(() =>
+            bool updateSucceeded = true;
+            Task update = Task.Factory.StartNew(() =>
             {
                 double totalFileTransferSize = 0;
                 double totalBytesUploaded = 0;
                 double LastFilePosition = 0;
-                ymodem.BytesTransfered += (object o, EventArgs a) =>
+                EventHandler showProgress = (object o, EventArgs a) =>
                 {
                     totalBytesUploaded += ymodem.filePosition - LastFilePosition;
                     LastFilePosition = ymodem.filePosition;
@@ -221,6 +223,7 @@ namespace AlvaLix
                     });
 #endif
                 };
+                ymodem.BytesTransfered += showProgress;
 
 
 
@@ -241,10 +244,14 @@ namespace AlvaLix
 #endif
                         totalFileTransferSize = new FileInfo(firmwarePath).Length;
                         totalBytesUploaded = 0;
-                        UploadFirmware(firmwarePath, false);//The firmware does the reset after it finishes properly
+                        updateSucceeded &= UploadFirmware(firmwarePath, false);//The firmware does the reset after it finishes properly
                         Thread.Sleep(6000);
                         port.Write("dd NoDirectory\r");
                         //We have some delays to account for reset time
+                    }
+                    else if (firmwarePath != "")
+                    {
+                        updateSucceeded = false;//The listed firmware file is missing
                     }
 
                     /*
@@ -267,7 +274,7 @@ namespace AlvaLix
                         });
 #endif
                     };
-                    SQComms.deleteFiles(port, filesToDelete.ToArray());
+                    updateSucceeded &= SQComms.deleteFiles(port, filesToDelete.ToArray());
                 }
                 else if (microprocessorType == MicroprocessorType.CF2)
                 {
@@ -313,7 +320,7 @@ namespace AlvaLix
                 {
                     if (microprocessorType == MicroprocessorType.PR1)
                     {
-                        UploadFile_PR1(fileUpload.Source, fileUpload.Destination);
+                        updateSucceeded &= UploadFile_PR1(fileUpload.Source, fileUpload.Destination);
                     }
                     else if (microprocessorType == MicroprocessorType.CF2)
                     {
@@ -330,7 +337,7 @@ namespace AlvaLix
                          * 
                          **/
 
-                        UploadFile_CF2(fileUpload.Source, fileUpload.Destination);
+                        updateSucceeded &= UploadFile_CF2(fileUpload.Source, fileUpload.Destination);
                     }
 
                     //Last file position is required because ymodem always starts at 0 for each file
@@ -345,6 +352,7 @@ namespace AlvaLix
                 {
                     port.Write("reset\r");
                 }//Needed for updates
+                ymodem.BytesTransfered -= showProgress;
 
 #if WINDOWS
                 Application.Current.Dispatcher.Invoke(() =>
@@ -354,16 +362,20 @@ namespace AlvaLix
                     stackpanel.Visibility = System.Windows.Visibility.Hidden;
                     transferCompletionStatus.Visibility = Visibility.Visible;
                     cancelButton.Visibility = Visibility.Visible;
-                    transferCompletionStatus.Content = "Update Complete";
+                    transferCompletionStatus.Content = updateSucceeded ? "Update Complete" : "Update Failed";
                 });
 #endif
 
             });
 
 #if WINDOWS
+            //A serial error ends the update: close the window, the result tells the caller
+            update.ContinueWith(task => Application.Current.Dispatcher.Invoke(() => progressBarPopup.Close()), TaskContinuationOptions.OnlyOnFaulted);
             progressBarPopup.ShowDialog();
+#else
+            Task.WaitAny(update);
 #endif
-            return true;//We don't really need a boolean for anything
+            return updateSucceeded && !update.IsFaulted;
 
         }
 
@@ -468,7 +480,7 @@ namespace AlvaLix
             progressBarPopup.ResizeMode = System.Windows.ResizeMode.NoResize;
 #endif
 
-            ymodem.BytesTransfered += (object o, EventArgs a) =>
+            EventHandler showProgress = (object o, EventArgs a) =>
             {
                 float overallRatio = (float)ymodem.filePosition / (float)ymodem.fileSize * 100;
                 string OverallProgressText = ((int)overallRatio).ToString() + " %";
@@ -485,24 +497,31 @@ namespace AlvaLix
                 });
 #endif
             };
+            ymodem.BytesTransfered += showProgress;
 
-            Task.Factory.StartNew(() =>
+            bool uploaded = false;
+            Task upload = Task.Factory.StartNew(() =>
             {
-                UploadFirmware(firmwarePath, UseFWLoadCommand);
+                uploaded = UploadFirmware(firmwarePath, UseFWLoadCommand);
 #if WINDOWS
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     stackpanel.Visibility = System.Windows.Visibility.Hidden;
                     transferCompletionStatus.Visibility = Visibility.Visible;
-                    transferCompletionStatus.Content = "Update Complete";
+                    transferCompletionStatus.Content = uploaded ? "Update Complete" : "Update Failed";
                     cancelButton.Visibility = Visibility.Visible;
                 });
 #endif
             });
 #if WINDOWS
+            //A serial error ends the upload: close the window, the result tells the caller
+            upload.ContinueWith(task => Application.Current.Dispatcher.Invoke(() => progressBarPopup.Close()), TaskContinuationOptions.OnlyOnFaulted);
             progressBarPopup.ShowDialog();
+#else
+            Task.WaitAny(upload);
 #endif
-            return true;
+            ymodem.BytesTransfered -= showProgress;
+            return uploaded;
         }
 
 

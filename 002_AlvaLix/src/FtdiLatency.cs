@@ -168,10 +168,11 @@ namespace AlvaLix
           WindowStyle = ProcessWindowStyle.Hidden
         };
 
-        var process = Process.Start(startInfo);
-
-        process.WaitForExit(5000);
-        return process.ExitCode == 0;
+        using (var process = Process.Start(startInfo))
+        {
+          process.WaitForExit(5000);
+          return process.ExitCode == 0;
+        }
       }
       catch (System.ComponentModel.Win32Exception)
       {

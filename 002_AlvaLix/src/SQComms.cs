@@ -195,9 +195,9 @@ namespace AlvaLix
                         break;
                     ll = xx_prior.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                     if (ll.Length > 2)
-                        items.Add(new FileStats() { Name = ll[0], Size = ll[1], Date = ll[2] + " " + ll[3] });
+                        items.Add(new FileStats() { Name = ll[0], Size = ll[1], Date = ll.Length > 3 ? ll[2] + " " + ll[3] : ll[2] });
                     else
-                        items.Add(new FileStats() { Name = ll[0], Size = ll[1] });
+                        items.Add(new FileStats() { Name = ll[0], Size = ll.Length > 1 ? ll[1] : "" });
                     index_numFile++;
                     if (numFiles != null)
                         numFiles(index_numFile);
@@ -296,6 +296,7 @@ namespace AlvaLix
             try
             {
                 int numFilesDel = 0;
+                bool allAnswered = true;
                 foreach (string file in files)
                 {
                     Thread.Sleep(20);
@@ -304,6 +305,7 @@ namespace AlvaLix
                     Stopwatch sw = new Stopwatch();
                     sw.Start();
                     bool yprompt = false;
+                    bool answered = false;
                     while (sw.ElapsedMilliseconds < 10000)
                     {
                         try
@@ -322,17 +324,23 @@ namespace AlvaLix
                         try
                         {
                             if (!string.IsNullOrEmpty(port.ReadTo(">")))
+                            {
+                                answered = true;
                                 break;
+                            }
                         }
                         catch { }
                     }
-                    numFilesDel++;
+                    if (answered)
+                        numFilesDel++;
+                    else
+                        allAnswered = false;//No prompt back: the file is not known to be deleted
                     if (numFilesDeleted != null)
                         numFilesDeleted(numFilesDel);
                     if (cancelDelete) break;
                 }
                 port.DiscardInBuffer();
-                promptpass = true;
+                promptpass = allAnswered;
             }
             catch { }
             port.ReadTimeout = myReadTimeout;
@@ -357,6 +365,7 @@ namespace AlvaLix
                 if (numFilesDel == 0)
                 {
                     port.Write("\r");
+                    port.ReadTimeout = myReadTimeout;
                     return promptpass;
                 }
                 Thread.Sleep(200);
@@ -397,7 +406,7 @@ namespace AlvaLix
                 port.ReadLine(); //should be a blank line before the message
                 string rt = port.ReadLine(); 
                 int st = rt.IndexOfAny("0123456789".ToCharArray());
-                if (st < 20 && eli.Equals(rt.Substring(st, 19)))
+                if (st >= 0 && st < 20 && st + 19 <= rt.Length && eli.Equals(rt.Substring(st, 19)))
                     return eli;
 
                 Thread.Sleep(500);

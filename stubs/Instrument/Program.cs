@@ -21,6 +21,8 @@ namespace Instrument
         const string FIRMWARE_FILE = "firmware.bin";
         const int CTRL_C = 3;
         const int ESC = 27;
+        const int SOH = 1;
+        const int STX = 2;
 
         static string storage;
         static bool cf2;
@@ -300,14 +302,30 @@ namespace Instrument
                         Write(1, buffer, count);
                 });
                 answers.Start();
+                // The sender's blocks are followed (SOH: 128 bytes, STX: 1024, each with 5 of framing) up to the
+                // empty block 0 that ends the batch; what comes after it is commands again, not rb's
+                int frameSize = 0, framePosition = 0;
+                bool closingBlock = false;
                 while (!rb.HasExited)
                 {
                     int b = ReadByte(100);
                     if (b < 0)
                         continue;
+                    if (framePosition == frameSize)
+                    {
+                        frameSize = b == SOH ? 133 : b == STX ? 1029 : 1;
+                        framePosition = 0;
+                        closingBlock = b == SOH;
+                    }
+                    if (framePosition == 1 || framePosition == 3)
+                        closingBlock &= b == 0;
+                    framePosition++;
                     toReceiver.WriteByte((byte)b);
                     toReceiver.Flush();
+                    if (closingBlock && framePosition == frameSize)
+                        break;
                 }
+                rb.WaitForExit();
                 answers.Join();
             }
             if (keepUppercase)

@@ -100,6 +100,13 @@ namespace AlvaLix.Tests
             Assert.True(InstrumentFixture.WaitFor(() => SameBytes(upload, Path.Combine(storage, "MyDestinationFolder", "MyFile.txt"))));
             Assert.True(SameBytes(image, Path.Combine(storage, "firmware.bin")));
             Assert.False(Directory.Exists(Path.Combine(storage, "AnotherFolder")));
+
+            // A listed file that is missing, or a port that fails, is a failed update
+            string missing = Path.Combine(update, "missing.csv");
+            File.WriteAllLines(missing, new[] { "Upload, Missing.txt, MyDestinationFolder" });
+            Assert.False(new FirmwareLoader(port).RunUpdateFromConfigFile(missing, MicroprocessorType.PR1));
+            Assert.False(new FirmwareLoader(new SerialPort()).RunUpdateFromConfigFile(config, MicroprocessorType.PR1));
+            Assert.False(new FirmwareLoader(new SerialPort()).UploadFirmwareWithProgressBar(image));
         }
     }
 }

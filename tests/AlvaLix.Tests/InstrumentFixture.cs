@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace AlvaLix.Tests
 {
-    // Starts the instrument stand-in behind socat on a fresh storage folder for each test, and ends them all.
+    // Starts the instrument stand-in behind socat on a fresh storage folder for each test, or a bare line, and ends them all.
     // The test run needs the modem-line shim preloaded (LD_PRELOAD) for SerialPort to open the pseudo-terminal.
     public sealed class InstrumentFixture : IDisposable
     {
@@ -21,10 +21,28 @@ namespace AlvaLix.Tests
             Directory.CreateDirectory(storage);
             string link = Path.Combine(folder, "tty");
             string instrument = "mono " + TestEnvironment.AppPath("Instrument.exe") + " " + storage + " " + model + " " + prompt + " " + sleepLine;
-            ProcessStartInfo startInfo = new ProcessStartInfo("socat", "PTY,link=" + link + ",raw,echo=0 \"EXEC:" + instrument + ",pty,raw,echo=0\"");
+            return Open(link, "\"EXEC:" + instrument + ",pty,raw,echo=0\"");
+        }
+
+        // A line whose far end the test answers itself, for answers the stand-in does not give
+        public SerialPort StartLine(out SerialPort farEnd)
+        {
+            string folder = TestEnvironment.NewFolder("line");
+            SerialPort port = Open(Path.Combine(folder, "tty"), "PTY,link=" + Path.Combine(folder, "far") + ",raw,echo=0");
+            farEnd = OpenPort(Path.Combine(folder, "far"));
+            return port;
+        }
+
+        SerialPort Open(string link, string otherAddress)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo("socat", "PTY,link=" + link + ",raw,echo=0 " + otherAddress);
             startInfo.UseShellExecute = false;
             lines.Add(Process.Start(startInfo));
+            return OpenPort(link);
+        }
 
+        SerialPort OpenPort(string link)
+        {
             for (int wait = 0; wait < 100 && !File.Exists(link); wait++)
                 Thread.Sleep(100);
             SerialPort port = new SerialPort(link, 115200, Parity.None, 8, StopBits.One);

@@ -66,6 +66,17 @@ namespace AlvaLix.Tests
             Assert.StartsWith("Current Date/Time 2031/05/06 07:08", pr1.ReadLine());
 
             Assert.Equal("05/06/31 07:08:09", SQComms.setClock(cf2, time));
+
+            // Refused with no date in the answer, the ISO form still gives way to the US form
+            SerialPort refusing = instruments.StartLine(out SerialPort instrument);
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                instrument.ReadTo("\r");
+                instrument.Write("\r\nBad command\r\n");
+                instrument.ReadTo("\n");
+                instrument.Write("\r\n\r\nCurrent Date/Time 05/06/31 07:08:09\r\n");
+            });
+            Assert.Equal("05/06/31 07:08:09", SQComms.setClock(refusing, time));
         }
     }
 }
