@@ -60,7 +60,9 @@ namespace AlvaLix.Tests
             System.DateTime time = new System.DateTime(2031, 5, 6, 7, 8, 9);
 
             Assert.Equal("2031/05/06 07:08:09", SQComms.setClock(pr1, time));
-            pr1.DiscardInBuffer();
+            // The prompt after the answer and the one for the CR that follows it
+            pr1.ReadTo("PR1>");
+            pr1.ReadTo("PR1>");
             pr1.Write("SC\r");
             pr1.ReadLine();
             Assert.StartsWith("Current Date/Time 2031/05/06 07:08", pr1.ReadLine());
