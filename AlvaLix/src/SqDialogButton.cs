@@ -1,6 +1,6 @@
 namespace AlvaLix
 {
-    /// <summary>Configuration for a single button in an <see cref="SqDialogView"/>.</summary>
+    /// <summary>Configuration for a single button in an <see cref="SqDialog"/>.</summary>
     public class SqDialogButton
     {
         /// <summary>Button label. Use "_" prefix for accelerator key (e.g. "_OK").</summary>
