@@ -123,10 +123,10 @@ namespace AlvaLix
                                     PNPDeviceID = s["PNPDeviceID"] // -> BTHENUM\... indicates a bluetooth virtual serial port
                                 }))
             {
-                string pp = device.PNPDeviceID.ToString();
+                string pnpDeviceId = device.PNPDeviceID.ToString();
                 // Not all bluetooth adapters follow the same standard, so only the enumerator is checked
                 if (string.Equals((string)device.DeviceID, port.PortName, StringComparison.CurrentCultureIgnoreCase)
-                 && pp.Contains(@"BTHENUM"))
+                 && pnpDeviceId.Contains(@"BTHENUM"))
                 {
                     return true;
                 }
@@ -143,9 +143,9 @@ namespace AlvaLix
             int index_numFile = 0;
             if (numFiles != null)
                 numFiles(index_numFile);
-            string[] ll;
-            int ii;
-            string xx_prior = null;
+            string[] fields;
+            int size;
+            string line = null;
             int timeout_save = port.ReadTimeout;
 
             try
@@ -161,20 +161,20 @@ namespace AlvaLix
                 {
                     try
                     {
-                        xx_prior = port.ReadLine();
+                        line = port.ReadLine();
                     }
                     catch
                     {
                         port.ReadTimeout = timeout_save;
                         return false;
                     }
-                    if (xx_prior.Contains("bytes"))
+                    if (line.Contains("bytes"))
                     {
                         port.ReadTimeout = timeout_save;
                         return true;
                     }
-                    ll = xx_prior.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                    if (ll.Length > 1 && int.TryParse(ll[1], NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out ii))
+                    fields = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Length > 1 && int.TryParse(fields[1], NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out size))
                         break;
                 }
 
@@ -186,22 +186,22 @@ namespace AlvaLix
 
                 while (true)
                 {
-                    if (xx_prior.Contains("<DIR>"))
+                    if (line.Contains("<DIR>"))
                     {
-                        xx_prior = port.ReadLine();
+                        line = port.ReadLine();
                         continue;
                     }
-                    if (string.IsNullOrEmpty(xx_prior.Trim()))
+                    if (string.IsNullOrEmpty(line.Trim()))
                         break;
-                    ll = xx_prior.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                    if (ll.Length > 2)
-                        items.Add(new FileStats() { Name = ll[0], Size = ll[1], Date = ll.Length > 3 ? ll[2] + " " + ll[3] : ll[2] });
+                    fields = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Length > 2)
+                        items.Add(new FileStats() { Name = fields[0], Size = fields[1], Date = fields.Length > 3 ? fields[2] + " " + fields[3] : fields[2] });
                     else
-                        items.Add(new FileStats() { Name = ll[0], Size = ll.Length > 1 ? ll[1] : "" });
+                        items.Add(new FileStats() { Name = fields[0], Size = fields.Length > 1 ? fields[1] : "" });
                     index_numFile++;
                     if (numFiles != null)
                         numFiles(index_numFile);
-                    xx_prior = port.ReadLine();
+                    line = port.ReadLine();
                 }
                 Thread.Sleep(200);
                 port.DiscardInBuffer();
@@ -400,24 +400,24 @@ namespace AlvaLix
         {
             try
             {
-                string eli = time.ToString("yyyy\\/MM\\/dd HH\\:mm\\:ss", CultureInfo.InvariantCulture);
-                port.WriteLine("SC " + eli);
+                string timeText = time.ToString("yyyy\\/MM\\/dd HH\\:mm\\:ss", CultureInfo.InvariantCulture);
+                port.WriteLine("SC " + timeText);
                 port.Write("\r");// we are only called when the instrument prompt is active.
                 port.ReadLine(); //should be a blank line before the message
-                string rt = port.ReadLine(); 
-                int st = rt.IndexOfAny("0123456789".ToCharArray());
-                if (st >= 0 && st < 20 && st + 19 <= rt.Length && eli.Equals(rt.Substring(st, 19)))
-                    return eli;
+                string reply = port.ReadLine(); 
+                int digitIndex = reply.IndexOfAny("0123456789".ToCharArray());
+                if (digitIndex >= 0 && digitIndex < 20 && digitIndex + 19 <= reply.Length && timeText.Equals(reply.Substring(digitIndex, 19)))
+                    return timeText;
 
                 Thread.Sleep(500);
                 port.DiscardInBuffer();
-                eli = time.ToString("MM\\/dd\\/yy HH\\:mm\\:ss", CultureInfo.InvariantCulture);
-                port.WriteLine("SC " +eli);
+                timeText = time.ToString("MM\\/dd\\/yy HH\\:mm\\:ss", CultureInfo.InvariantCulture);
+                port.WriteLine("SC " +timeText);
                 port.ReadLine();
                 port.ReadLine();
-                string fe = port.ReadLine();
-                if (fe.Substring(0, 17).Equals("Current Date/Time"))
-                    return eli;
+                string dateTimeLine = port.ReadLine();
+                if (dateTimeLine.Substring(0, 17).Equals("Current Date/Time"))
+                    return timeText;
             }
             catch {
             }
