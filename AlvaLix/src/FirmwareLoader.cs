@@ -105,14 +105,10 @@ namespace AlvaLix
 
                         break;
                     case "FIRMWARE":
-                        string firmware_file;
-
                         if (IsFullPath(fields[1]))//If we are given a full path c:/path_to_file/file start there
-                            firmware_file = fields[1];
+                            firmwarePath = fields[1];
                         else//Or else add the file name to the config files directoy
-                            firmware_file = Path.Combine(Path.GetDirectoryName(configFilePath), fields[1]);
-
-                        firmwarePath = firmware_file;
+                            firmwarePath = Path.Combine(Path.GetDirectoryName(configFilePath), fields[1]);
                         break;
                 }
             }
@@ -264,7 +260,7 @@ namespace AlvaLix
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             currentOperationLabel.Content = "Deleting Files ...";
-                            float progress = (float)(num) / (float)(filesToDelete.Count) * 100;
+                            float progress = (float)num / filesToDelete.Count * 100;
 
                             progressBar.Value = progress;
 
@@ -292,7 +288,7 @@ namespace AlvaLix
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             currentOperationLabel.Content = "Deleting Files ...";
-                            float progress = (float)(numFileDeleted) / (float)(filesToDelete.Count) * 100;
+                            float progress = (float)numFileDeleted / filesToDelete.Count * 100;
 
                             progressBar.Value = progress;
 
@@ -482,7 +478,7 @@ namespace AlvaLix
 
             EventHandler showProgress = (object o, EventArgs a) =>
             {
-                float overallRatio = (float)ymodem.filePosition / (float)ymodem.fileSize * 100;
+                float overallRatio = (float)ymodem.filePosition / ymodem.fileSize * 100;
                 string OverallProgressText = ((int)overallRatio).ToString() + " %";
 
 
@@ -588,7 +584,7 @@ namespace AlvaLix
         public bool IsFullPath(string path)
         {
             return !string.IsNullOrWhiteSpace(path)
-                && path.IndexOfAny(System.IO.Path.GetInvalidPathChars().ToArray()) == -1
+                && path.IndexOfAny(System.IO.Path.GetInvalidPathChars()) == -1
                 && System.IO.Path.IsPathRooted(path)
                 && !System.IO.Path.GetPathRoot(path).Equals(System.IO.Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal);
         }
