@@ -22,7 +22,7 @@ namespace AlvaLix
             MinWidth = 460;
             Title = "Communication Settings";
             Background = (SolidColorBrush) (new BrushConverter().ConvertFrom("#FFF3F3F3"));
-            int rowponter = 2;
+            int buttonRow = 2;
 
             layout = new Grid();
             layout.RowDefinitions.Add(new RowDefinition());
@@ -77,7 +77,7 @@ namespace AlvaLix
                 layout.Children.Add(Offload);
                 Grid.SetRow(Offload, 2);
                 
-                rowponter = 3;
+                buttonRow = 3;
             }
 
 
@@ -146,7 +146,7 @@ namespace AlvaLix
             Grid.SetColumn(Cancel_btn, 1);
 
             layout.Children.Add(btns);
-            Grid.SetRow(btns, rowponter);
+            Grid.SetRow(btns, buttonRow);
 
             if (b_auto == true)
             {
