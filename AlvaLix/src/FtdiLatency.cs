@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using static AlvaLix.ExtensionMethods;
 
 namespace AlvaLix
 {
